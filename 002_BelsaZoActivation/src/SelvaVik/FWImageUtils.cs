@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace SelvaVik
+{
+    public static class FWImageUtils
+    {
+        /// <summary>
+        /// Copies the embedded firmware image to a new temp file and returns its path so the
+        /// updater can read it from disk.
+        /// </summary>
+        public static string ExtractFWImage()
+        {
+            string fwImagePath = "";
+
+            // write the embedded FW image to a tmp file for use in OAD update
+            fwImagePath = Path.GetTempFileName();
+            Assembly ass = Assembly.GetExecutingAssembly();
+
+            string nameSpaceName = "SelvaVik";
+            // The resource name is the default namespace, the FW folder and the file name joined
+            // with dots, which is how embedded resources are named.
+            string resFullName = nameSpaceName + ".FW." + SelvaVik.FW.FWVersionInfo.fwFileName;
+            Console.WriteLine("assembly.FullName = " + ass.FullName);
+            var resNames = ass.GetManifestResourceNames();
+
+            Stream BinaryReader = ass.GetManifestResourceStream(resFullName);
+
+            FileStream BinaryWriter = File.Open(fwImagePath, FileMode.Create);
+
+            byte[] buffer = new byte[32768];
+            int bytesRead = 1;
+
+            // Copies in 32 KB chunks until Read returns 0 at the end of the stream.
+            while (bytesRead > 0)
+            {
+                bytesRead = BinaryReader.Read(buffer, 0, buffer.Length);
+
+                if (bytesRead <= 0)
+                    break;
+
+                BinaryWriter.Write(buffer, 0, bytesRead);
+            }
+
+            BinaryReader.Dispose();
+            BinaryWriter.Dispose();
+
+            return fwImagePath;
+        }
+    }
+}
