@@ -3,6 +3,8 @@ using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 using SelvaVik.BLE;
+using BelsaZo_Activation.BLE;
+using TI = BelsaZo_Activation.TI;
 
 namespace SelvaVik
 {

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 
 using Protocol;
 using Protocol.Messages;
+using BelsaZo_Activation.BLE;
 
 namespace SelvaVik.BLE
 {
@@ -212,6 +213,7 @@ namespace SelvaVik.BLE
             else
             {
                 Console.WriteLine("driver replaced");
+                client = new PxPipedBleClient();
                 hasBeenInitialized = true;
                 return BLEStatus.bleOK;
             }
