@@ -106,10 +106,11 @@ namespace SelvaVik
                 tbInstructions.Text = errorMessageStr;
             }
 
-            // enable the done button to close
-            if (buttonDone.InvokeRequired)
+            // enable the done button to close; the form marshals the call, because the hidden
+            // button has no handle yet to tell which thread it belongs to
+            if (InvokeRequired)
             {
-                buttonDone.Invoke(new Action(() => buttonDone.Visible = true));
+                Invoke(new Action(() => buttonDone.Visible = true));
             }
             else
             {
