@@ -1,4 +1,3 @@
-using System;
 using System.IO.Pipes;
 using Protocol.Messages;
 
@@ -33,14 +32,7 @@ namespace Protocol
 
             // A Response is two bytes: message type, then status.
             byte[] reply = new byte[2];
-            int received = 0;
-            while (received < reply.Length)
-            {
-                int count = pipe.Read(reply, received, reply.Length - received);
-                if (count == 0)
-                    break;
-                received += count;
-            }
+            pipe.Read(reply, 0, reply.Length);
 
             Response response = new Response();
             response.Deserialize(reply);

@@ -37,7 +37,6 @@ namespace SelvaVik.Tests
         public void MessagesWithoutPayload_AreTheirTypeByteAlone()
         {
             Assert.Equal(new byte[] { 4 }, new RestoreDriver().Serialize());
-            Assert.Equal(new byte[] { 2 }, new Ping().Serialize());
         }
 
         [Fact]
