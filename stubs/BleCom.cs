@@ -1,7 +1,8 @@
 // Stand-in for the BleCom BLE radio library and the BelsaZo devices in range. The devices are read
 // once per process from a plain text file (BLECOM_DEVICES names one, else BleComDevices.txt beside
 // the program) and keep their state until the process ends. Callbacks come from the stand-in's own
-// radio thread. A device answers the details and activate commands; after the enter-bootloader
+// radio thread. A device marked far advertises but never completes a connection; one marked
+// badflash has a bootloader that refuses every data chunk. A device answers the details and activate commands; after the enter-bootloader
 // command it speaks the TI bootloader framing on its next connection, and a RESET after a whole
 // image makes it run the bundled firmware version and write the received image to
 // BleCom_<serial number>.bin in the temp folder.
@@ -35,6 +36,8 @@ public static class BleCom
         public string Version;
         public long ActivationCode;
         public string BatteryOK;
+        public string Fault;
+        public bool Connected;
 
         public OnDataReceived DataCallback;
         public List<byte> Pending = new List<byte>();
@@ -68,7 +71,8 @@ public static class BleCom
 
     /// <summary>
     /// Reads the device file on the first call; later calls keep the devices as they are.
-    /// Each line: address, name, serial number, version "NN.NN", activation code, battery flag.
+    /// Each line: address, name, serial number, version "NN.NN", activation code, battery flag and
+    /// an optional fault, far or badflash.
     /// </summary>
     public static void Initialize()
     {
@@ -91,7 +95,8 @@ public static class BleCom
                 SerialNumber = int.Parse(fields[2]),
                 Version = fields[3],
                 ActivationCode = long.Parse(fields[4]),
-                BatteryOK = fields[5]
+                BatteryOK = fields[5],
+                Fault = fields.Length > 6 ? fields[6] : ""
             };
         }
     }
@@ -141,8 +146,12 @@ public static class BleCom
     public static void Connect(String addr)
     {
         SimulatedDevice device = devices[addr];
+        if (device.Fault == "far")
+            return;
+
         radioQueue.Add(() =>
         {
+            device.Connected = true;
             device.Pending.Clear();
             device.InBootLoader = device.BootLoaderRequested;
             device.BootLoaderRequested = false;
@@ -156,6 +165,7 @@ public static class BleCom
         SimulatedDevice device = devices[addr];
         radioQueue.Add(() =>
         {
+            device.Connected = false;
             device.InBootLoader = false;
             onDeviceDisconnected(addr);
         });
@@ -168,6 +178,9 @@ public static class BleCom
         Buffer.BlockCopy(data, 0, received, 0, length);
         radioQueue.Add(() =>
         {
+            if (!device.Connected)
+                return;
+
             device.Pending.AddRange(received);
             if (device.InBootLoader)
                 RunBootLoader(device);
@@ -282,7 +295,7 @@ public static class BleCom
             device.Image = new MemoryStream();
         }
         else if (command == BootLoaderCommands.COMMAND_SEND_DATA && device.Image != null
-            && device.Image.Length + payload.Length - 1 <= device.ImageSize)
+            && device.Image.Length + payload.Length - 1 <= device.ImageSize && device.Fault != "badflash")
         {
             device.Image.Write(payload, 1, payload.Length - 1);
         }

@@ -1,14 +1,17 @@
 // Stand-in for libwdi, the Windows driver library, with the USB devices plugged in and the host's
 // driver store. It lists the simulated USB devices given by LIBWDI_DEVICES (VID:PID pairs, for
-// example "0A12:0001,1234:5678"; one white-listed dongle when unset, none when empty), and
-// remembers which device had its driver swapped until the driver helper puts it back.
+// example "0A12:0001,1234:5678"; one white-listed dongle when unset, none when empty; a pair
+// followed by "!" is a device whose driver install fails), and remembers which device had its
+// driver swapped until the driver helper puts it back.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.InteropServices;
 
 public enum wdi_error
 {
     WDI_SUCCESS = 0,
+    WDI_ERROR_BUSY = -6,
 }
 
 public enum wdi_driver_type
@@ -59,6 +62,11 @@ public static class libwdi
     internal static string swappedDeviceId = null;
 
     /// <summary>
+    /// Device IDs, from the last list, of the devices whose driver install fails.
+    /// </summary>
+    static HashSet<string> failingDeviceIds = new HashSet<string>();
+
+    /// <summary>
     /// Builds an unmanaged linked list of the simulated USB devices; free it with
     /// wdi_destroy_list.
     /// </summary>
@@ -69,10 +77,11 @@ public static class libwdi
 
         // Built from the last device back, so the list keeps the setting's order.
         list = IntPtr.Zero;
+        failingDeviceIds.Clear();
         for (int index = pairs.Length - 1; index >= 0; index--)
         {
             string pair = pairs[index];
-            string[] ids = pair.Split(':');
+            string[] ids = pair.TrimEnd('!').Split(':');
             wdi_device_info info = new wdi_device_info
             {
                 next = list,
@@ -82,6 +91,8 @@ public static class libwdi
                 hardware_id = String.Format("USB\\VID_{0}&PID_{1}", ids[0], ids[1]),
                 device_id = String.Format("USB\\VID_{0}&PID_{1}\\{2}", ids[0], ids[1], index)
             };
+            if (pair.EndsWith("!"))
+                failingDeviceIds.Add(info.device_id);
             IntPtr node = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(wdi_device_info)));
             Marshal.StructureToPtr(info, node, false);
             list = node;
@@ -112,6 +123,12 @@ public static class libwdi
     /// </summary>
     public static wdi_error wdi_install_driver(ref wdi_device_info dev, string path, string inf_name, ref wdi_options_install_driver options)
     {
+        if (failingDeviceIds.Contains(dev.device_id))
+        {
+            Console.WriteLine("libwdi stand-in: driver install for {0} failed", dev.device_id);
+            return wdi_error.WDI_ERROR_BUSY;
+        }
+
         swappedDeviceId = dev.device_id;
         Console.WriteLine("libwdi stand-in: driver of {0} swapped", dev.device_id);
         DriverHelper.Start();

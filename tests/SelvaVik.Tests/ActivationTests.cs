@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using BelsaZo_Activation.BLE;
 using Xunit;
@@ -39,6 +41,21 @@ namespace SelvaVik.Tests
             Assert.Contains(text, ActivateWith(code, out form));
             Assert.Equal(text.StartsWith("A new"), FormActivateDriver.Get<bool>(form, "updateNecessary"));
             form.Dispose();
+        }
+
+        [Fact]
+        public void Search_ForgetsDevicesOfEarlierScans_AndPassesOverADeviceThatNeverConnects()
+        {
+            Dictionary<string, string> seen = (Dictionary<string, string>)typeof(BLEConnections)
+                .GetField("dictionary", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            seen["00:1A:7D:DA:71:99"] = "RigCom";
+            BLEConnections connections = new BLEConnections();
+            Assert.DoesNotContain(BLEConnections.DiscoverDevicesInRange(), device => device.AddressAsString == "00:1A:7D:DA:71:99");
+
+            // Serial 120350 is the device marked far, the last one asked.
+            Task<BLEDeviceConnectionInfo> search = Task.Run(() => connections.FindSpecificDevice(120350));
+            Assert.True(search.Wait(TimeSpan.FromSeconds(90)), "the search did not end");
+            Assert.Null(search.Result);
         }
 
         [Fact]

@@ -35,11 +35,15 @@ namespace SelvaVik.Tests
         }
 
         [Fact]
-        public void SetupBLE_NeedsBothIdsOfOneWhiteListedPair_AnywhereInTheList()
+        public void SetupBLE_NeedsBothIdsOfOneWhiteListedPair_AnywhereInTheList_AndAnInstalledDriver()
         {
             BLEWrapper wrapper = new BLEWrapper();
             Environment.SetEnvironmentVariable("LIBWDI_DEVICES", "0A12:21E8,0A5C:0001");
             Assert.Equal(BLEWrapper.BLEStatus.bleNoDongle, wrapper.SetupBLE());
+
+            // A dongle whose driver install fails.
+            Environment.SetEnvironmentVariable("LIBWDI_DEVICES", "0A12:0001!");
+            Assert.Equal(BLEWrapper.BLEStatus.bleUnknownError, wrapper.SetupBLE());
 
             Environment.SetEnvironmentVariable("LIBWDI_DEVICES", "1234:5678,0A5C:21E8");
             Assert.Equal(BLEWrapper.BLEStatus.bleOK, wrapper.SetupBLE());

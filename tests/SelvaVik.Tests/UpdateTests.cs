@@ -44,14 +44,33 @@ namespace SelvaVik.Tests
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, image);
 
-            BLEConnections connections = new BLEConnections();
-            BLEDeviceConnectionInfo device = connections.FindSpecificDevice(120345);
-            DeviceUpdater updater = new DeviceUpdater(connections.ConnectToDevice(device));
             int progress = 0;
-            Assert.True(updater.UpdateDevice(path, value => progress = value, label => { }, ""));
+            Assert.True(UpdaterFor(120345).UpdateDevice(path, value => progress = value, label => { }, ""));
 
             Assert.Equal(100, progress);
             Assert.Equal(image, ImageReceivedBy(120345));
+        }
+
+        /// <summary>
+        /// Device 120349 refuses every data chunk: the first image has whole chunks, the second
+        /// only its last one.
+        /// </summary>
+        [Theory]
+        [InlineData(252 + 10)]
+        [InlineData(10)]
+        public void UpdateDevice_FailsWhenTheDeviceRefusesAChunk(int imageSize)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, Enumerable.Repeat((byte)1, imageSize).ToArray());
+
+            Assert.False(UpdaterFor(120349).UpdateDevice(path, value => { }, label => { }, ""));
+        }
+
+        static DeviceUpdater UpdaterFor(int serialNumber)
+        {
+            BLEConnections connections = new BLEConnections();
+            BLEDeviceConnectionInfo device = connections.FindSpecificDevice(serialNumber);
+            return new DeviceUpdater(connections.ConnectToDevice(device));
         }
     }
 }

@@ -144,7 +144,8 @@ namespace SelvaVik
         private void DoActivate()
         {
             // Reset the result flags so a retry after a failed run does not report a stale
-            // outcome; updateNecessary is not reset here and keeps its earlier value.
+            // outcome.
+            updateNecessary = false;
             success = false;
             deviceFound = false;
 

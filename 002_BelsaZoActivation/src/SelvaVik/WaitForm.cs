@@ -7,7 +7,7 @@ namespace SelvaVik
 {
     /// <summary>
     /// A borderless dialog that shows a message at the given screen location while the work runs
-    /// off the UI thread, and closes itself when the work returns.
+    /// off the UI thread, and closes itself when the work returns or throws.
     /// </summary>
     public class WaitForm : Form
     {
@@ -36,7 +36,15 @@ namespace SelvaVik
         {
             Thread workThread = new Thread(() =>
             {
-                work();
+                try
+                {
+                    work();
+                }
+                catch (Exception ex)
+                {
+                    // A job that throws leaves success false, so the form reports a failure.
+                    Console.WriteLine(ex.ToString());
+                }
                 Invoke(new Action(Close));
             });
             workThread.IsBackground = true;

@@ -12,7 +12,7 @@ namespace BelsaZo_Activation.BLE
     /// </summary>
     class BLECommunicator
     {
-        private static bool deviceConnected = false;
+        private static volatile bool deviceConnected = false;
 
         /// <summary>
         /// The delegates are held in static fields so they stay referenced for as long as the BLE
@@ -111,10 +111,15 @@ namespace BelsaZo_Activation.BLE
                 BleCom.SetOnDeviceConnected(BLECommunicator.onDeviceConnectedRef);
                 BleCom.SetOnDeviceDisconnected(BLECommunicator.onDeviceDisconnectedRef);
                 BleCom.Connect(connectionInfo.AddressAsString);
-                // This busy-waits with no timeout until the connected callback fires.
+                // This busy-waits until the connected callback fires, or gives up after
+                // Constants.connectTimeout ms with a TimeoutException, which the catch below logs.
+                Stopwatch waitingStopWatch = Stopwatch.StartNew();
                 while (!BLECommunicator.deviceConnected)
                 {
-                    // Wait for connection
+                    if (waitingStopWatch.ElapsedMilliseconds > Constants.connectTimeout)
+                    {
+                        throw new TimeoutException("Timeout! BLE connection has timed out.");
+                    }
                 }
             }
             catch (Exception e)

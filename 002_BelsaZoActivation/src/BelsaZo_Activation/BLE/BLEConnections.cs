@@ -14,7 +14,7 @@ namespace BelsaZo_Activation.BLE
     {
         private static Dictionary<string, string> dictionary = new Dictionary<string, string>();
         private static int devicesDiscoveredInLastNSeconds = 0;
-        private static bool done = false;
+        private static volatile bool done = false;
 
         private static System.Timers.Timer bleDiscoveryTimeoutTimer;
 
@@ -98,8 +98,8 @@ namespace BelsaZo_Activation.BLE
 
         /// <summary>
         /// Connects to each "RigCom" device in turn and asks it for its details. A device that
-        /// throws is retried, because i only moves forward on a serial number mismatch. It returns
-        /// null when nothing matches.
+        /// throws is passed over like one with another serial number. It returns null when nothing
+        /// matches.
         /// </summary>
         public BLEDeviceConnectionInfo FindSpecificDevice(long inSerNum)
         {
@@ -145,6 +145,7 @@ namespace BelsaZo_Activation.BLE
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.ToString() + " - Error retreiving devices details\n");
+                    i++;
                 }
                 finally
                 {
@@ -163,6 +164,8 @@ namespace BelsaZo_Activation.BLE
         public static List<BLEDeviceConnectionInfo> DiscoverDevicesInRange()
         {
             Console.WriteLine(System.DateTime.Now.ToString() + " Start scanning for BLE devices");
+            // Only devices seen in this scan are returned.
+            dictionary.Clear();
             BleCom.SetOnDeviceDiscovered(OnDeviceDiscovered);
             BleCom.StartScan();
             StartPulseTimer();
@@ -179,8 +182,6 @@ namespace BelsaZo_Activation.BLE
 
             List<BLEDeviceConnectionInfo> ret = new List<BLEDeviceConnectionInfo>();
 
-            // The dictionary is never cleared, so devices found in earlier scans are also
-            // returned.
             foreach (KeyValuePair<string, string> d in dictionary)
             {
                 if (d.Value == "RigCom")

@@ -17,6 +17,11 @@ namespace BelsaZo_Activation.BLE
         public const int readTimeout = 5000;
 
         /// <summary>
+        /// How long (ms) a connect waits for the connected callback before it gives up.
+        /// </summary>
+        public const int connectTimeout = 5000;
+
+        /// <summary>
         /// Period (ms) of the discovery timer; a scan stops at the first period with no new device.
         /// </summary>
         public const int deviceDiscoveryTimeout = 5000;

@@ -86,7 +86,7 @@ namespace BelsaZo_Activation.TI
             // call is the baseline, so time spent before a restart does not skew the rate.
             if (!_stopWatch.IsRunning)
             {
-                _stopWatch.Start();
+                _stopWatch.Restart();
                 _startProgressValue = inProgress;
                 Console.WriteLine(DateTime.Now.ToString() + ",Starting clock...");
             }
@@ -205,8 +205,7 @@ namespace BelsaZo_Activation.TI
                                     bool ackReceived = false;
                                     int numTriesOnNAK = 0;
                                     // Each full chunk is retried up to 10 times on a NAK or failed
-                                    // status. After 10 tries the loop gives up and the streaming
-                                    // goes on with the next chunk.
+                                    // status. After 10 tries the update is aborted and fails.
                                     while (!ackReceived)
                                     {
                                         numTriesOnNAK++;
@@ -217,7 +216,7 @@ namespace BelsaZo_Activation.TI
                                             {
                                                 Console.WriteLine(DateTime.Now.ToString() + " Error: NAK received for data too many times ({0}). Aborting.", numTriesOnNAK.ToString());
                                                 progressTimerString = updateProgress(-1, inProgressUpdater);
-                                                break;
+                                                return false;
                                             }
                                             Console.WriteLine(DateTime.Now.ToString() + " Error: NAK received for data. Resending ({0} time)", numTriesOnNAK.ToString());
                                             System.Threading.Thread.Sleep(50);
@@ -230,8 +229,11 @@ namespace BelsaZo_Activation.TI
                                     fs.Read(sendBuffer, 1, remainder);
                                     // Add 1 to account for the COMMAND_SEND_DATA byte
                                     actualBufferSize = (byte)(remainder + 1);
-                                    // Send the data
-                                    SendCommand(packetHandler, sendBuffer, actualBufferSize);
+                                    // Send the data; a rejected last chunk fails the update
+                                    if (!SendCommand(packetHandler, sendBuffer, actualBufferSize))
+                                    {
+                                        return false;
+                                    }
                                     Console.WriteLine(DateTime.Now.ToString() + " Sending last SendData command");
                                     break;
                                 }

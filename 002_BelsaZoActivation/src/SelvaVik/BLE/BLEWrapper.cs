@@ -24,6 +24,7 @@ namespace SelvaVik.BLE
 
         PxPipedBleClient client = null;
         Thread hackerThread = null;
+        wdi_error installResult = wdi_error.WDI_SUCCESS;
 
         bool hasBeenInitialized = false;
 
@@ -59,6 +60,7 @@ namespace SelvaVik.BLE
             // Relies on _dev and on the files that wdi_prepare_driver wrote to DEFAULT_DIR, so it
             // must run after a successful prepare.
             r = libwdi.wdi_install_driver(ref _dev, DEFAULT_DIR, INF_NAME, ref options);
+            installResult = r;
         }
 
         void InstallDriverExecThread()
@@ -66,9 +68,10 @@ namespace SelvaVik.BLE
             hackerThread = new Thread(InstallDriverThread);
             hackerThread.Start();
 
-            // The install continues on its own thread. Only a fixed 4000 ms wait is made here, so
-            // returning does not mean the install has finished.
+            // The install runs on its own thread. After a fixed 4000 ms wait this also waits for
+            // it to finish, so that its result can be read.
             Thread.Sleep(4000);
+            hackerThread.Join();
         }
 
         bool ReplaceDriver(Device device)
@@ -107,7 +110,7 @@ namespace SelvaVik.BLE
 
             Console.WriteLine("installing driver...");
             InstallDriverExecThread();
-            r = wdi_error.WDI_SUCCESS;
+            r = installResult;
 
             if (r != wdi_error.WDI_SUCCESS)
             {
