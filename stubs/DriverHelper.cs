@@ -1,6 +1,6 @@
 // Stand-in for the helper process that holds the dongle's original driver while the program
 // has it swapped. A named-pipe server, started by the libwdi stand-in when it installs a driver,
-// that reads one request with the 001_Protocol classes and answers a Response: Ok after putting
+// that reads one request with the Protocol classes and answers a Response: Ok after putting
 // the swapped driver back, NoDriverToReplace when none was swapped.
 using System;
 using System.IO.Pipes;
