@@ -16,18 +16,18 @@ namespace SelvaVik
 
             // write the embedded FW image to a tmp file for use in OAD update
             fwImagePath = Path.GetTempFileName();
-            Assembly ass = Assembly.GetExecutingAssembly();
+            Assembly assembly = Assembly.GetExecutingAssembly();
 
             string nameSpaceName = "SelvaVik";
             // The resource name is the default namespace, the FW folder and the file name joined
             // with dots, which is how embedded resources are named.
             string resFullName = nameSpaceName + ".FW." + SelvaVik.FW.FWVersionInfo.fwFileName;
-            Console.WriteLine("assembly.FullName = " + ass.FullName);
-            var resNames = ass.GetManifestResourceNames();
+            Console.WriteLine("assembly.FullName = " + assembly.FullName);
+            var resNames = assembly.GetManifestResourceNames();
 
-            Stream BinaryReader = ass.GetManifestResourceStream(resFullName);
+            Stream resourceStream = assembly.GetManifestResourceStream(resFullName);
 
-            FileStream BinaryWriter = File.Open(fwImagePath, FileMode.Create);
+            FileStream imageFile = File.Open(fwImagePath, FileMode.Create);
 
             byte[] buffer = new byte[32768];
             int bytesRead = 1;
@@ -35,16 +35,16 @@ namespace SelvaVik
             // Copies in 32 KB chunks until Read returns 0 at the end of the stream.
             while (bytesRead > 0)
             {
-                bytesRead = BinaryReader.Read(buffer, 0, buffer.Length);
+                bytesRead = resourceStream.Read(buffer, 0, buffer.Length);
 
                 if (bytesRead <= 0)
                     break;
 
-                BinaryWriter.Write(buffer, 0, bytesRead);
+                imageFile.Write(buffer, 0, bytesRead);
             }
 
-            BinaryReader.Dispose();
-            BinaryWriter.Dispose();
+            resourceStream.Dispose();
+            imageFile.Dispose();
 
             return fwImagePath;
         }

@@ -130,18 +130,18 @@ namespace BelsaZo_Activation.BLE
 
         public void Disconnect()
         {
-            long startTime = 0;
+            long waitedTime = 0;
             Console.WriteLine("Disconnecting from: {0}", connectionInfo.AddressAsString);
             BleCom.Disconnect(connectionInfo.AddressAsString);
             // Waits in 1 s steps, with no limit, until the disconnected callback clears the flag.
             while (BLECommunicator.deviceConnected)
             {
-                if (startTime > 0)
+                if (waitedTime > 0)
                 {
                     Console.WriteLine("Still waiting for device to disconnect");
                 }
                 Thread.Sleep(1000);
-                startTime += 1000;
+                waitedTime += 1000;
             }
             bufferGuardian.Dispose();
         }

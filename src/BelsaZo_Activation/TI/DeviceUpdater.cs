@@ -22,7 +22,7 @@ namespace BelsaZo_Activation.TI
         /// both acknowledged and reported as successful. A failed or malformed status reply returns
         /// false without throwing.
         /// </summary>
-        private bool SendCommand(TIPackageHandler packetHandler, byte[] buffer, byte size)
+        private bool SendCommand(TIPacketHandler packetHandler, byte[] buffer, byte size)
         {
             bool success = true;
 
@@ -132,7 +132,7 @@ namespace BelsaZo_Activation.TI
             }
             inUpdateProgressLabel.Invoke("Preparing device for update...");
             {
-                TIPackageHandler packetHandler = new TIPackageHandler(dc);
+                TIPacketHandler packetHandler = new TIPacketHandler(dc);
                 try
                 {
                     // The pauses around the bootloader switch give the device time to restart and
@@ -290,11 +290,11 @@ namespace BelsaZo_Activation.TI
         /// Frames bootloader packets as [total size][checksum][payload], where total size = payload
         /// + 2. Example: the payload {0x23} goes out as 03 23 23.
         /// </summary>
-        private class TIPackageHandler
+        private class TIPacketHandler
         {
             private BelsaZo_Activation.BLE.BLECommunicator communicator;
 
-            public TIPackageHandler(BelsaZo_Activation.BLE.BLECommunicator dataTransmitter)
+            public TIPacketHandler(BelsaZo_Activation.BLE.BLECommunicator dataTransmitter)
             {
                 this.communicator = dataTransmitter;
             }
@@ -337,7 +337,7 @@ namespace BelsaZo_Activation.TI
                     // The packet size cannot be smaller than its own header
                     size = 0;
                     buffer = new byte[0];
-                    this.NanPacket();
+                    this.NakPacket();
                     return;
                 }
 
@@ -352,7 +352,7 @@ namespace BelsaZo_Activation.TI
                 }
                 else
                 {
-                    this.NanPacket();
+                    this.NakPacket();
                 }
             }
 
@@ -392,7 +392,7 @@ namespace BelsaZo_Activation.TI
                 this.communicator.Transmit(BootLoaderCommands.COMMAND_ACK);
             }
 
-            public void NanPacket()
+            public void NakPacket()
             {
                 this.communicator.Transmit(BootLoaderCommands.COMMAND_NAK);
             }

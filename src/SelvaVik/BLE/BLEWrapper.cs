@@ -23,7 +23,7 @@ namespace SelvaVik.BLE
         wdi_device_info _dev;
 
         PxPipedBleClient client = null;
-        Thread hackerThread = null;
+        Thread installThread = null;
         wdi_error installResult = wdi_error.WDI_SUCCESS;
 
         bool hasBeenInitialized = false;
@@ -65,13 +65,13 @@ namespace SelvaVik.BLE
 
         void InstallDriverExecThread()
         {
-            hackerThread = new Thread(InstallDriverThread);
-            hackerThread.Start();
+            installThread = new Thread(InstallDriverThread);
+            installThread.Start();
 
             // The install runs on its own thread. After a fixed 4000 ms wait this also waits for
             // it to finish, so that its result can be read.
             Thread.Sleep(4000);
-            hackerThread.Join();
+            installThread.Join();
         }
 
         bool ReplaceDriver(Device device)
@@ -226,11 +226,11 @@ namespace SelvaVik.BLE
         {
             if (hasBeenInitialized)
             {
-                if (hackerThread != null)
+                if (installThread != null)
                 {
                     // Stops the install thread if it is still running before the restore is
                     // requested.
-                    hackerThread.Abort();
+                    installThread.Abort();
                 }
 
                 StatusCode status = default(StatusCode);
