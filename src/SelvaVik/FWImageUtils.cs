@@ -12,10 +12,8 @@ namespace SelvaVik
         /// </summary>
         public static string ExtractFWImage()
         {
-            string fwImagePath = "";
-
             // write the embedded FW image to a tmp file for use in OAD update
-            fwImagePath = Path.GetTempFileName();
+            string fwImagePath = Path.GetTempFileName();
             Assembly assembly = Assembly.GetExecutingAssembly();
 
             string nameSpaceName = "SelvaVik";
@@ -23,7 +21,6 @@ namespace SelvaVik
             // with dots, which is how embedded resources are named.
             string resFullName = nameSpaceName + ".FW." + SelvaVik.FW.FWVersionInfo.fwFileName;
             Console.WriteLine("assembly.FullName = " + assembly.FullName);
-            var resNames = assembly.GetManifestResourceNames();
 
             Stream resourceStream = assembly.GetManifestResourceStream(resFullName);
 

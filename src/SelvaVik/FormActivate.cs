@@ -237,9 +237,8 @@ namespace SelvaVik
             {
                 string code = textBox1.Text;
 
-                // decode the serial number and the activation code
+                // decode the serial number
                 long deviceSerialNum = SerialNumberUtils.GetSerialNumber(code);
-                long deviceActivationCode = SerialNumberUtils.GetActivationCode(code);
 
                 UpdateProgressLabel("Scanning devices. This process can take about 30 seconds. Please wait...");
 
@@ -263,9 +262,6 @@ namespace SelvaVik
                         success = devUpdater.UpdateDevice(fwImageLoc, UpdateProgressBar, UpdateProgressLabel, updatingString);
                     }
                 }
-            }
-            else
-            {
             }
         }
 
@@ -548,7 +544,6 @@ namespace SelvaVik
 
         public static long GetSerialNumber(string inSerNumCode)
         {
-            long result = 0;
             // check arg length
             if (inSerNumCode.Length != 12) return SerialNumberStatusCodes.badLength;
             // validate checksum
@@ -556,13 +551,10 @@ namespace SelvaVik
             // The serial number is taken from characters 2-3 and 8-10, 5 characters in all, so it
             // is at most 36^5 - 1 = 60466175.
             string tmp = inSerNumCode.Substring(2, 2) + inSerNumCode.Substring(8, 3);
-            result = Decode(tmp);
-
-            return result;
+            return Decode(tmp);
         }
         public static long GetActivationCode(string inSerNumCode)
         {
-            long result = 0;
             // check arg length
             if (inSerNumCode.Length != 12) return SerialNumberStatusCodes.badLength;
             // validate checksum
@@ -571,9 +563,7 @@ namespace SelvaVik
             // The activation code is taken from characters 0-1 and 5-6; characters 4 and 7 are
             // read by neither the serial number nor the activation code.
             string tmp = inSerNumCode.Substring(0, 2) + inSerNumCode.Substring(5, 2);
-            result = Decode(tmp);
-
-            return result;
+            return Decode(tmp);
         }
     }
 }

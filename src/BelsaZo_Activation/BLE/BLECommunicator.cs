@@ -188,7 +188,6 @@ namespace BelsaZo_Activation.BLE
         {
             int dataOffset = offset;
             int dataSize = size;
-            long waitingStartTime = 0;
             long elapsedTime = 0;
             Stopwatch waitingStopWatch = new Stopwatch();
             waitingStopWatch.Start();

@@ -127,11 +127,10 @@ namespace BelsaZo_Activation.BLE
                         System.Text.Encoding.UTF8.GetString(receiveBuffer));
                     DeviceDetails deviceDetails = GetDeviceDetailsFromInfo(receiveBuffer);
                     {
-                        long devSerNum = deviceDetails.SerialNumber;
-                        if (devSerNum == inSerNum)
+                        if (deviceDetails.SerialNumber == inSerNum)
                         {
                             ret = currDevice;
-                            ret.SerialNumber = Convert.ToInt32(devSerNum);
+                            ret.SerialNumber = deviceDetails.SerialNumber;
                             ret.SWVersionMajor = deviceDetails.SWVersionMajor;
                             ret.SWVersionMinor = deviceDetails.SWVersionMinor;
                             ret.BatteryOK = deviceDetails.BatteryOK;

@@ -11,7 +11,7 @@ namespace BelsaZo_Activation.TI
     /// </summary>
     internal class DeviceUpdater
     {
-        BelsaZo_Activation.BLE.BLECommunicator dc = null;
+        BLECommunicator dc = null;
         public DeviceUpdater(BLECommunicator inCommunicator)
         {
             dc = inCommunicator;
@@ -24,8 +24,6 @@ namespace BelsaZo_Activation.TI
         /// </summary>
         private bool SendCommand(TIPacketHandler packetHandler, byte[] buffer, byte size)
         {
-            bool success = true;
-
             Console.WriteLine(DateTime.Now.ToString() + " Before SendPacket");
             if (!packetHandler.SendPacket(buffer, size, true))
             {
@@ -50,7 +48,7 @@ namespace BelsaZo_Activation.TI
                 packetHandler.GetPacket(out receiveBuffer, out receiveSize);
 
                 // Verify return value
-                success = receiveSize > 0 && receiveBuffer[0] == BootLoaderCommands.COMMAND_RET_SUCCESS;
+                bool success = receiveSize > 0 && receiveBuffer[0] == BootLoaderCommands.COMMAND_RET_SUCCESS;
                 if (!success)
                 {
                     Console.WriteLine(DateTime.Now.ToString() + " Error: Command {0} (size = {1})", buffer[0].ToString("X"), size.ToString());
@@ -172,7 +170,7 @@ namespace BelsaZo_Activation.TI
                     downloadBuffer[8] = (byte)firmwareSize;
                     
                     // Example: a payload of 252 for a 25200-byte image gives 1% per full packet.
-                    double percentPerBuffer = ((double)bufferSize / (double)firmwareSize) * 100.0;
+                    double percentPerBuffer = ((double)bufferSize / firmwareSize) * 100.0;
                     double progressPercent = 0.0;
                     byte actualBufferSize;
                     byte[] sendBuffer = new byte[1 + bufferSize];
@@ -256,7 +254,7 @@ namespace BelsaZo_Activation.TI
                             numTriesOnResetNAK++;
                             // Only the ACK of the reset packet is checked; no status is requested,
                             // because the device restarts.
-                            resetReceived = packetHandler.SendPacket(resetBuffer, (byte)1, true);
+                            resetReceived = packetHandler.SendPacket(resetBuffer, 1, true);
                             if (!resetReceived)
                             {
                                 if (numTriesOnResetNAK >= 10)
@@ -292,9 +290,9 @@ namespace BelsaZo_Activation.TI
         /// </summary>
         private class TIPacketHandler
         {
-            private BelsaZo_Activation.BLE.BLECommunicator communicator;
+            private BLECommunicator communicator;
 
-            public TIPacketHandler(BelsaZo_Activation.BLE.BLECommunicator dataTransmitter)
+            public TIPacketHandler(BLECommunicator dataTransmitter)
             {
                 this.communicator = dataTransmitter;
             }

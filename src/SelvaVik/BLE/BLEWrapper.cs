@@ -46,7 +46,6 @@ namespace SelvaVik.BLE
 
         public void InstallDriverThread()
         {
-            wdi_error r;
             wdi_options_install_driver options = new wdi_options_install_driver
             {
                 /* [in] hWnd to display the wizard (usually the installer app) */
@@ -59,8 +58,7 @@ namespace SelvaVik.BLE
 
             // Relies on _dev and on the files that wdi_prepare_driver wrote to DEFAULT_DIR, so it
             // must run after a successful prepare.
-            r = libwdi.wdi_install_driver(ref _dev, DEFAULT_DIR, INF_NAME, ref options);
-            installResult = r;
+            installResult = libwdi.wdi_install_driver(ref _dev, DEFAULT_DIR, INF_NAME, ref options);
         }
 
         void InstallDriverExecThread()
