@@ -34,7 +34,7 @@ namespace SelvaVik
         private void formInitBLE()
         {
             _BLEWrapper = new BLEWrapper();
-            int returnCode = 0;
+            int returnCode = BLEWrapper.BLEStatus.bleOK;
             // don't init BLE wrapper if simulating
             if(!simulationMode)
             {
@@ -43,7 +43,7 @@ namespace SelvaVik
 
             // A return code of 0 means setup succeeded; in simulation mode it stays 0 and the form
             // is always made ready.
-            if (returnCode == 0)
+            if (returnCode == BLEWrapper.BLEStatus.bleOK)
                 FormReady();
             else
                 InitFailed(returnCode);
@@ -85,13 +85,13 @@ namespace SelvaVik
             string errorMessageStr = "";
             switch (inCode)
             {
-                case -2:
+                case BLEWrapper.BLEStatus.bleNotAdmin:
                     errorMessageStr = "Failed to initialize communication. Make sure you run this application as Administrator.";
                     break;
-                case -1:
+                case BLEWrapper.BLEStatus.bleNoDongle:
                     errorMessageStr = "Failed to initialize communication. Make sure the BelsaZo dongle is plugged in.";
                     break;
-                case -3:
+                case BLEWrapper.BLEStatus.bleUnknownError:
                     errorMessageStr = "Failed to initialize communication. Please restart your computer and try again.";
                     break;
                 default:
